@@ -67,10 +67,10 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
 
         public TraceThumbprintSamplingSettings CreateTraceThumbprintSamplingSettings(ISamplingSettingsProvider samplingSettingsProvider)
         {
-            // The defaults are 1 sample per 1 interval of SamplingOption.Second.
+            // The defaults are 1 sample per 1 interval of SamplingOption.Seconds.
             var amount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleAmount) ?? 1;
             var intervalAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalAmount) ?? 1;
-            var intervalOption = (SamplingOption) (samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? (int) SamplingOption.Second);
+            var intervalOption = (SamplingOption) (samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? (int) SamplingOption.Seconds);
 
             return new TraceThumbprintSamplingSettings
             {

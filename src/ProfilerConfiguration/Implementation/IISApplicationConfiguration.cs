@@ -2,6 +2,7 @@ using Microsoft.Web.Administration;
 using System;
 using System.Linq;
 using System.Security.Principal;
+using Mindscape.Elrolix.Agent.Common.Model;
 using Mindscape.Elrolix.Agent.Common.Utilities;
 
 namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
