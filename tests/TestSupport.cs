@@ -157,13 +157,10 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
 
     public static byte[] Batch(int counter, short commandCount, params byte[][] commands)
     {
-      var body = commands.SelectMany(c => c).ToArray();
-      var batch = new byte[13 + body.Length];
-      Command(2, 4242).Take(7).ToArray().CopyTo(batch, 0);
-      BitConverter.GetBytes((short)batch.Length).CopyTo(batch, 0);
+      // The counter and the command count take the first six bytes of the batch command's data.
+      var batch = Command(2, 4242, new byte[6].Concat(commands.SelectMany(c => c)).ToArray());
       BitConverter.GetBytes(counter).CopyTo(batch, 7);
       BitConverter.GetBytes(commandCount).CopyTo(batch, 11);
-      body.CopyTo(batch, 13);
       return batch;
     }
   }
