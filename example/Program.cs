@@ -77,6 +77,12 @@ namespace Mindscape.Elrolix.Agent.Example
       var agentSettingsStore = new AgentSettingsStore(new SettingsFileStore(configuration.SettingsDirectoryPath), logger);
       var serverConfigurator = new ServerConfigurator(logger, agentSettingsStore, configuration, typeof(AgentConfiguration).Assembly.GetName().Version, AzureConfigurationHelper.InAzure);
 
+      if (!serverConfigurator.CanProfile(processType))
+      {
+        Console.WriteLine($"{processType} cannot be profiled on this server.");
+        return 1;
+      }
+
       if (args[0] == "list")
       {
         foreach (var profilerConfiguration in serverConfigurator.GetConfigurations(processType))
@@ -86,11 +92,29 @@ namespace Mindscape.Elrolix.Agent.Example
         return 0;
       }
 
+      var supported = args[0] == "restart" ? serverConfigurator.SupportsRestart(processType)
+        : args[0] == "suspend" || args[0] == "resume" ? serverConfigurator.SupportsSuspendResume(processType)
+        : serverConfigurator.SupportsEnableDisable(processType);
+      if (!supported)
+      {
+        Console.WriteLine($"{args[0]} is not supported for {processType}.");
+        return 1;
+      }
+
       var target = serverConfigurator.GetConfiguration(processType, args[2]);
+      if (target == null)
+      {
+        Console.WriteLine($"{args[2]}: not found.");
+        return 1;
+      }
+
       bool done;
       switch (args[0])
       {
         case "enable":
+          // The agent service records an application's configuration before it enables it; pools
+          // are stored as IISWorker.
+          agentSettingsStore.SetConfiguration(processType == ProcessType.IIS ? ProcessType.IISWorker : processType, target);
           done = serverConfigurator.Enable(processType, target);
           break;
         case "disable":

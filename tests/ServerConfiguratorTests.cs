@@ -226,9 +226,9 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
       var helper = new RegistryHelper();
 
       helper.UpdateEnvironmentVariables(key, new Dictionary<string, string> { { "A", "9" }, { "B", "" }, { "C", "3" } });
-      Assert.Equal(new[] { "A=9", "C=3" }, (string[])key.GetValue("Environment", null));
+      Assert.Equal(new[] { "A=9", "BROKEN=x=y", "C=3" }, (string[])key.GetValue("Environment", null));
 
-      helper.UpdateEnvironmentVariables(key, new Dictionary<string, string> { { "A", null }, { "C", "" } });
+      helper.UpdateEnvironmentVariables(key, new Dictionary<string, string> { { "A", null }, { "C", "" }, { "BROKEN", "" } });
       Assert.Null(key.GetValue("Environment", null));
       Assert.Empty(helper.GetEnvironmentVariables(key));
     }

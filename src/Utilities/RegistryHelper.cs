@@ -55,9 +55,9 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
         return result;
       }
 
-      // Entries whose value holds another "=" split into more than two parts and are dropped; the
-      // first of duplicate names wins.
-      var splitKvp = keyValuePairs.Select(s => s.Split('=')).Where(s => s.Length == 2).ToList();
+      // Each entry splits at its first "=" only, so a value may hold "="; entries without "=" are
+      // dropped, and the first of duplicate names wins.
+      var splitKvp = keyValuePairs.Select(s => s.Split(new[] { '=' }, 2)).Where(s => s.Length == 2).ToList();
 
       foreach (var kvp in splitKvp)
       {
