@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Mindscape.Elrolix.Agent.Common.Agent;
 using Mindscape.Elrolix.Agent.Common.Diagnostics.Log;
 using Mindscape.Elrolix.Agent.Common.Logging;
@@ -47,6 +52,28 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
         Assert.Contains("Agent state written to " + Path.Combine(dumpFolder, "agent-state.txt"), dump.Item2);
         Assert.Contains("DebugDump: 1", File.ReadAllText(Path.Combine(dumpFolder, "agent-state.txt")));
       }
+    }
+
+    [Fact]
+    public void ResponseThatArrivesInPiecesIsReadWhole()
+    {
+      var agent = new TcpListener(IPAddress.Loopback, 0);
+      agent.Start();
+      var answer = Task.Run(() =>
+      {
+        using (var client = agent.AcceptTcpClient())
+        {
+          var stream = client.GetStream();
+          stream.Read(new byte[100], 0, 100);
+          stream.Write(Encoding.UTF8.GetBytes("Commands "), 0, 9);
+          Thread.Sleep(200);
+          stream.Write(Encoding.UTF8.GetBytes("received:"), 0, 9);
+        }
+      });
+
+      Assert.Equal("Commands received:", new AgentConnector(((IPEndPoint)agent.LocalEndpoint).Port).DumpStatistics());
+      answer.Wait();
+      agent.Stop();
     }
 
     [Fact]

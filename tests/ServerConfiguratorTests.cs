@@ -4,6 +4,8 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Win32;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.Agent.Common.Configuration.Overrides;
@@ -74,7 +76,7 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
       Environment.SetEnvironmentVariable(name, value);
     }
 
-    private string WriteApplicationHostConfig(string path, params string[] poolNames)
+    private string WriteApplicationHostConfig(string path, int sitePort, params string[] poolNames)
     {
       var pools = string.Concat(poolNames.Select(name =>
         $"<add name=\"{name}\" managedRuntimeVersion=\"v4.0\"><processModel identityType=\"LocalSystem\" loadUserProfile=\"true\" /></add>"));
@@ -83,7 +85,7 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
       Directory.CreateDirectory(Path.GetDirectoryName(path));
       File.WriteAllText(path, "<configuration><system.applicationHost>" +
         $"<applicationPools>{pools}</applicationPools>" +
-        $"<sites><site name=\"Default Web Site\">{applications}<bindings><binding protocol=\"http\" bindingInformation=\"127.0.0.1:9:\" /></bindings></site></sites>" +
+        $"<sites><site name=\"Default Web Site\">{applications}<bindings><binding protocol=\"http\" bindingInformation=\"*:{sitePort}:\" /></bindings></site></sites>" +
         "</system.applicationHost></configuration>");
       return path;
     }
@@ -95,8 +97,10 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
       inetStp.SetValue("MajorVersion", 10);
       inetStp.SetValue("MinorVersion", 0);
       SetVariable("windir", _folder.Combine("windows"));
-      WriteApplicationHostConfig(_folder.Combine("windows", "system32", "inetsrv", "config", "applicationHost.config"), "Shop", "Unused");
-      var environment = CreateKey(RegistryHive.Users, LocalSystemEnvironment);
+      var site = new TcpListener(IPAddress.Loopback, 0);
+      site.Start();
+      WriteApplicationHostConfig(_folder.Combine("windows", "system32", "inetsrv", "config", "applicationHost.config"), ((IPEndPoint)site.LocalEndpoint).Port, "Shop", "Unused");
+      CreateKey(RegistryHive.Users, LocalSystemEnvironment);
       var configurator = CreateConfigurator();
 
       var pool = Assert.Single(configurator.GetConfigurations(ProcessType.IIS));
@@ -105,23 +109,29 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
       _store.SetConfiguration(ProcessType.IISWorker, pool);
 
       Assert.True(configurator.Enable(ProcessType.IIS, pool));
-      Assert.Equal("1", environment.GetValue("COR_ENABLE_PROFILING"));
-      Assert.Equal("{e2338988-38cc-48cd-a6b6-b441c31f34f1}", environment.GetValue("COR_PROFILER"));
-      Assert.Equal(BlacklistUtils.GetBlacklistFilePath(_configuration, null), environment.GetValue("PROTON_USER_OVERRIDES_FILE"));
+      Assert.Equal("1", PoolEnvironment("COR_ENABLE_PROFILING"));
+      Assert.Equal("{e2338988-38cc-48cd-a6b6-b441c31f34f1}", PoolEnvironment("COR_PROFILER"));
+      Assert.Equal(BlacklistUtils.GetBlacklistFilePath(_configuration, null), PoolEnvironment("PROTON_USER_OVERRIDES_FILE"));
       Assert.True(_store.GetConfiguration(ProcessType.IISWorker, "Shop").Enabled);
+      // No worker process runs, so Enable requested the site, bound to all addresses, at localhost.
+      var request = site.AcceptTcpClientAsync();
+      Assert.True(request.Wait(5000));
+      request.Result.Close();
+      // xunit waits for the client's requests to end, and those that follow are refused.
+      site.Stop();
 
       pool = configurator.GetConfiguration(ProcessType.IIS, "Shop", reload: true);
       Assert.True(pool.IsEnabled);
       Assert.True(configurator.Suspend(ProcessType.IIS, pool));
-      Assert.Null(environment.GetValue("COR_ENABLE_PROFILING"));
+      Assert.Null(PoolEnvironment("COR_ENABLE_PROFILING"));
       Assert.True(_store.IsSuspended(ProcessType.IISWorker, "Shop"));
 
       Assert.True(configurator.Resume(ProcessType.IIS, pool));
-      Assert.Equal("1", environment.GetValue("COR_ENABLE_PROFILING"));
+      Assert.Equal("1", PoolEnvironment("COR_ENABLE_PROFILING"));
       Assert.False(_store.IsSuspended(ProcessType.IISWorker, "Shop"));
 
       Assert.True(configurator.Disable(ProcessType.IIS, pool));
-      Assert.Null(environment.GetValue("COR_PROFILER"));
+      Assert.Null(PoolEnvironment("COR_PROFILER"));
       Assert.False(_store.GetConfiguration(ProcessType.IISWorker, "Shop").Enabled);
     }
 
@@ -152,12 +162,17 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
     }
 
     /// <summary>
-    /// Read through a key of its own: under Mono, a key sees no values once another key on the same
-    /// path has been closed.
+    /// Read through a key of their own: under Mono, a key sees no values once another key on the
+    /// same path has been closed.
     /// </summary>
     private static string[] ServiceEnvironment()
     {
       return (string[])RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(ServicesKeyPath + @"\elrolixtestservice").GetValue("Environment");
+    }
+
+    private static object PoolEnvironment(string name)
+    {
+      return RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64).OpenSubKey(LocalSystemEnvironment).GetValue(name);
     }
 
     [Fact]
@@ -189,7 +204,7 @@ namespace Mindscape.Elrolix.Agent.Common.Tests
     [Fact]
     public void AzureServesIISAndDotNetCoreFromItsApplicationHostConfig()
     {
-      SetVariable("APP_POOL_CONFIG", WriteApplicationHostConfig(_folder.Combine("azure", "applicationhost.config"), "site", "~1site", "Unused"));
+      SetVariable("APP_POOL_CONFIG", WriteApplicationHostConfig(_folder.Combine("azure", "applicationhost.config"), 80, "site", "~1site", "Unused"));
       var configurator = CreateConfigurator(isAzure: true);
 
       Assert.Equal("site", Assert.Single(configurator.GetConfigurations(ProcessType.IIS)).Identifier);

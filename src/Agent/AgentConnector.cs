@@ -134,18 +134,16 @@ namespace Mindscape.Elrolix.Agent.Common.Agent
 
     private T SendCommandAndReadResult<T>(string commandText, Func<string, T> parseResponseFunc, params string[] arguments)
     {
-      var tcpClient = new TcpClient(IPAddress.Loopback.ToString(), AgentPort);
-      var networkStream = tcpClient.GetStream();
-      WriteCommand(networkStream, commandText, arguments);
+      string response;
+      using (var tcpClient = new TcpClient(IPAddress.Loopback.ToString(), AgentPort))
+      {
+        var networkStream = tcpClient.GetStream();
+        WriteCommand(networkStream, commandText, arguments);
 
-      // Only one Read is made, so the response is whatever arrives in the first chunk, up to the
-      // receive buffer size.
-      var responseBuffer = new byte[tcpClient.ReceiveBufferSize];
-      var responseLength = networkStream.Read(responseBuffer, 0, tcpClient.ReceiveBufferSize);
-      var response = Encoding.UTF8.GetString(responseBuffer, 0, responseLength);
-
-      // The client is closed only when no exception is thrown first.
-      tcpClient.Close();
+        // The response is read until the agent closes the connection, however many chunks it
+        // arrives in.
+        response = new System.IO.StreamReader(networkStream, Encoding.UTF8).ReadToEnd();
+      }
       return parseResponseFunc(response);
     }
 
@@ -153,10 +151,11 @@ namespace Mindscape.Elrolix.Agent.Common.Agent
     {
       try
       {
-        var tcpClient = new TcpClient(IPAddress.Loopback.ToString(), AgentPort);
-        var networkStream = tcpClient.GetStream();
-        WriteCommand(networkStream, command, arguments);
-        tcpClient.Close();
+        using (var tcpClient = new TcpClient(IPAddress.Loopback.ToString(), AgentPort))
+        {
+          var networkStream = tcpClient.GetStream();
+          WriteCommand(networkStream, command, arguments);
+        }
       }
       catch (SocketException)
       {

@@ -41,27 +41,27 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
         {
             var settings = _settingsFileStore.LoadFile(SettingsFileName);
 
-            // A missing file (LoadFile returns null) and an empty file both end up here. The event
-            // check further down is skipped, so SettingsChanged is not raised and the lookup map
-            // is not rebuilt on this path.
+            // A missing file (LoadFile returns null) and an empty file both end up here. The lookup
+            // map is rebuilt and the event check further down runs on this path too.
             if (string.IsNullOrEmpty(settings))
             {
                 _agentSettings = new AgentSettings();
                 AutoSaveChanges();
-                return;
             }
-
-            try
+            else
             {
-                _agentSettings = JsonConvert.DeserializeObject<AgentSettings>(settings);
-            }
-            catch (JsonException e)
-            {
-                // create new settings (that will also be saved to file) 
-                _agentSettings = new AgentSettings();
-                AutoSaveChanges();
+                try
+                {
+                    _agentSettings = JsonConvert.DeserializeObject<AgentSettings>(settings);
+                }
+                catch (JsonException e)
+                {
+                    // create new settings (that will also be saved to file) 
+                    _agentSettings = new AgentSettings();
+                    AutoSaveChanges();
 
-                _logger.LogException(e);
+                    _logger.LogException(e);
+                }
             }
 
             // Guarantees the default key always has its own process entry, so

@@ -33,8 +33,10 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
 
     public object GetRegistryValue(string keyPath, string keyName)
     {
-      var key = GetRegistryKey(keyPath);
-      return key?.GetValue(keyName);
+      using (var key = GetRegistryKey(keyPath))
+      {
+        return key?.GetValue(keyName);
+      }
     }
 
     public Dictionary<string, string> GetEnvironmentVariables(IRegistryKeyWrapper key)

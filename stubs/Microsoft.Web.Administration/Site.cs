@@ -29,7 +29,8 @@ namespace Microsoft.Web.Administration
 
   /// <summary>
   /// A binding whose information has the form "ip:port:host", where "*" is any address and the
-  /// host may be empty. Other forms, such as net.tcp's "808:*", have no end point.
+  /// host is empty when there is no host header. Other forms, such as net.tcp's "808:*", have no
+  /// end point.
   /// </summary>
   public class Binding
   {
@@ -42,7 +43,7 @@ namespace Microsoft.Web.Administration
       if (parts.Length == 3 && int.TryParse(parts[1], out port) && (address != null || IPAddress.TryParse(parts[0], out address)))
       {
         EndPoint = new IPEndPoint(address, port);
-        Host = parts[2] == string.Empty ? null : parts[2];
+        Host = parts[2];
       }
     }
 

@@ -72,8 +72,8 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Commands
 			LoggingSession.Start();
 
 			var uploadCommand = new UploadSessionCommand(_loggingSessionManager, LoggingSession.SessionId, _outputLogger);
-			// This runs as soon as the session starts; any wait for the session to finish is up to
-			// UploadSessionCommand.
+			// Start returns only once Complete, from the timer or Ctrl+C, has ended and disposed the
+			// session, so the whole session is uploaded.
 			uploadCommand.Execute();
 		}
 

@@ -48,6 +48,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 					var configuration = CreateConfiguration(dotNetCoreProcessDll, _agentSettingsStore, process);
 					_configurations.Add(configuration);
 				}
+				process.Dispose();
 			}
 		}
 

@@ -144,14 +144,14 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 					{
 						UriBuilder uri;
 						// A binding to any address has no usable IP, so its host header is used
-						// instead, or localhost when that is null.
+						// instead, or localhost when there is none.
 						if (!System.Net.IPAddress.Any.Equals(binding.EndPoint.Address))
 						{
 							uri = new UriBuilder(binding.Protocol, binding.EndPoint.Address.ToString(), binding.EndPoint.Port);
 						}
 						else
 						{
-							uri = new UriBuilder(binding.Protocol, binding.Host ?? "localhost", binding.EndPoint.Port);
+							uri = new UriBuilder(binding.Protocol, string.IsNullOrEmpty(binding.Host) ? "localhost" : binding.Host, binding.EndPoint.Port);
 						}
 						var applicationUri = uri.Uri;
 						// Duplicate URIs from several bindings are kept only once.

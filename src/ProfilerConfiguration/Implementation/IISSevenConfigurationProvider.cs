@@ -83,6 +83,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             {
                 rootKey.SetValue(CorProfilerPath32KeyName, x86Path);
             }
+            rootKey.Close();
 
             // We write the enabled status to the settings store, so we know to enable it next time the app starts
             AgentSettingsStore.SetEnabled(ProcessType.IISWorker, configuration.Identifier, true);
@@ -113,6 +114,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             rootKey.DeleteValue(CorProfilerPath64KeyName, false);
             rootKey.DeleteValue(ProfilerStartupPeriodKeyName, false);
             rootKey.DeleteValue(ProfilerDebugLogLevelKeyName, false);
+            rootKey.Close();
 
             // We write the enabled status to the settings store, so we know not to enable it next time the app starts
             AgentSettingsStore.SetEnabled(ProcessType.IISWorker, configuration.Identifier, false);
@@ -214,11 +216,12 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                 // Request the apppool website to trigger app pool process start.
                 var uris = GetApplicationBindingUris(localServer, applicationPool);
 
-                var client = new WebClient();
                 // At most 5 URIs are requested, asynchronously, and their responses are not
                 // awaited; only the side effect of starting the pool matters.
                 foreach (var uri in uris.Take(5))
                 {
+                    // A WebClient runs one request at a time, so each URI gets its own.
+                    var client = new WebClient();
                     Logger.LogDebug(string.Format("Making GET request to {0} to trigger apppool load", uri));
                     client.DownloadStringAsync(uri);
                 }
@@ -253,6 +256,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             var cor = (string)rootKey.GetValue(CorEnableProfilingKeyName);
             var cor2 = (string)rootKey.GetValue(CorProfilerKeyName);
             var cor3 = (string)rootKey.GetValue(ProfilerCompatibilityKeyName);
+            rootKey.Close();
 
             // All three values must match exactly; the profiler paths and the PROTON values are
             // not checked.

@@ -74,6 +74,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 					}
 				}
 			}
+			servicesKey.Close();
 		}
 
 		private WindowsServiceConfiguration CreateConfiguration(string serviceName)

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -17,7 +17,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 		private readonly IOutputLogger _outputLogger;
 		private readonly bool _rawMode;
 		private readonly bool _recordMode;
-		private readonly Dictionary<int, FileReceiverWorker> _workers = new Dictionary<int, FileReceiverWorker>();
+		private readonly ConcurrentDictionary<int, FileReceiverWorker> _workers = new ConcurrentDictionary<int, FileReceiverWorker>();
 		private bool _running;
 
 		public FileReceiver(string commandStreamFilePath, bool rawMode, bool recordMode, IOutputLogger logger)
@@ -58,11 +58,11 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 			// Continually run each worker until completion, and remove any completed workers
 			while (_running)
 			{
-				// The snapshot via ToList is required because entries are removed from _workers
+				// The snapshot via ToList is taken because entries are removed from _workers
 				// inside the loop.
 				foreach (var g in _workers.Where(w => w.Value.Completed).ToList())
 				{
-					_workers.Remove(g.Key);
+					_workers.TryRemove(g.Key, out _);
 
 					_outputLogger?.WriteLine("[{0}] Worker for process {1} has completed", DateTime.Now.ToString("HH:mm:ss.fff"), g.Key);
 
@@ -100,7 +100,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 						var newWorker = new FileReceiverWorker(processId, directory, _rawMode, _recordMode, recordingOutputFolder, _outputLogger);
 
 						// Add it and start it
-						_workers.Add(processId, newWorker);
+						_workers.TryAdd(processId, newWorker);
 						// The worker's folder is registered before the thread starts, so the next
 						// poll cannot create a second worker for the same process.
 						new Thread(newWorker.Execute).Start();

@@ -136,6 +136,9 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 				Thread.Sleep(IDLE_THRESHOLD);
 			}
 
+			// A file still mapped when Stop ends the loop is released here, but not deleted.
+			currentWorkingView?.Dispose();
+			_currentWorkingMap?.Dispose();
 			Completed = true;
 		}
 

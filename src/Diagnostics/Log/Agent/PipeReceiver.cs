@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
@@ -21,7 +21,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 		private readonly bool _recordMode;
 		private readonly IOutputLogger _outputLogger;
 		private bool _running;
-		private readonly List<PipeClientWorker> _clients = new List<PipeClientWorker>();
+		private readonly ConcurrentBag<PipeClientWorker> _clients = new ConcurrentBag<PipeClientWorker>();
 
 		public PipeReceiver(string pipeName, bool rawMode, bool recordMode, IOutputLogger outputLogger)
 		{
