@@ -97,7 +97,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration
         {
             // If no usable version folder is found, the result is the path of an "Initial" folder
             // rather than null. Callers get a non-null value whether or not a DLL exists there.
-            var fileInfo = Path.Combine(profilerRootDirectory.FullName, "Initial");
+            var profilerPath = Path.Combine(profilerRootDirectory.FullName, "Initial");
             var mostRecentCompatibleProfilerVersion = new Version();
 
             var versionDirs = profilerRootDirectory.EnumerateDirectories();
@@ -116,12 +116,12 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration
                     if (potentialProfilerDll.Exists)
                     {
                         mostRecentCompatibleProfilerVersion = version;
-                        fileInfo = potentialProfilerDll.FullName;
+                        profilerPath = potentialProfilerDll.FullName;
                     }
                 }
             }
 
-            return fileInfo;
+            return profilerPath;
         }
 
         private FileInfo BuildProfilerDllFileInfo(string directoryPath, string bitness, bool debug)

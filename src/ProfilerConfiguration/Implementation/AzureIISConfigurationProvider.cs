@@ -33,8 +33,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         {
             // Pools whose names begin with "~" are excluded on top of the base rule that a pool
             // must host at least one application.
-            var appPoolIsNotSystem = applicationPool.Name.StartsWith("~");
-            return base.ShouldLoadApplicationPoolConfiguration(localServer, applicationPool) && !appPoolIsNotSystem;
+            var appPoolIsSystem = applicationPool.Name.StartsWith("~");
+            return base.ShouldLoadApplicationPoolConfiguration(localServer, applicationPool) && !appPoolIsSystem;
         }
 
         //  since the custom applicationHost.config is specifically for

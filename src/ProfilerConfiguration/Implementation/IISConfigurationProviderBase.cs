@@ -130,11 +130,11 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 		{
 			var uris = new List<Uri>();
 			// Only sites that contain an application using this pool contribute bindings.
-			var applications = localServer.Sites.Where(site =>
+			var sites = localServer.Sites.Where(site =>
 				site.Applications.Any(app => app.ApplicationPoolName == applicationPool.Name)
 			).ToList(); //ensure we have calculated the list once and for all
 
-			var bindings = applications.SelectMany(s => s.Bindings);
+			var bindings = sites.SelectMany(s => s.Bindings);
 
 			foreach (var binding in bindings)
 			{

@@ -253,14 +253,14 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             if (rootKey == null)
                 return false;
 
-            var cor = (string)rootKey.GetValue(CorEnableProfilingKeyName);
-            var cor2 = (string)rootKey.GetValue(CorProfilerKeyName);
-            var cor3 = (string)rootKey.GetValue(ProfilerCompatibilityKeyName);
+            var enableProfiling = (string)rootKey.GetValue(CorEnableProfilingKeyName);
+            var profiler = (string)rootKey.GetValue(CorProfilerKeyName);
+            var profilerCompatibility = (string)rootKey.GetValue(ProfilerCompatibilityKeyName);
             rootKey.Close();
 
             // All three values must match exactly; the profiler paths and the PROTON values are
             // not checked.
-            return cor == "1" && cor2 == CorProfilerValue && cor3 == ProfilerCompatibilityValue;
+            return enableProfiling == "1" && profiler == CorProfilerValue && profilerCompatibility == ProfilerCompatibilityValue;
         }
     }
 }

@@ -60,11 +60,11 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 			{
 				// The snapshot via ToList is taken because entries are removed from _workers
 				// inside the loop.
-				foreach (var g in _workers.Where(w => w.Value.Completed).ToList())
+				foreach (var completedWorker in _workers.Where(w => w.Value.Completed).ToList())
 				{
-					_workers.TryRemove(g.Key, out _);
+					_workers.TryRemove(completedWorker.Key, out _);
 
-					_outputLogger?.WriteLine("[{0}] Worker for process {1} has completed", DateTime.Now.ToString("HH:mm:ss.fff"), g.Key);
+					_outputLogger?.WriteLine("[{0}] Worker for process {1} has completed", DateTime.Now.ToString("HH:mm:ss.fff"), completedWorker.Key);
 
 					// Try to remove the folder
 					try
@@ -72,12 +72,12 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 						// Directory.Delete without recursion fails with IOException while the
 						// folder still holds files, so the folder is kept until the worker has
 						// deleted them all.
-						Directory.Delete(Path.Combine(_commandStreamFilePath, g.Key.ToString()));
-						_outputLogger?.WriteLine("[{0}] Removed process folder for process {1}", DateTime.Now.ToString("HH:mm:ss.fff"), g.Key);
+						Directory.Delete(Path.Combine(_commandStreamFilePath, completedWorker.Key.ToString()));
+						_outputLogger?.WriteLine("[{0}] Removed process folder for process {1}", DateTime.Now.ToString("HH:mm:ss.fff"), completedWorker.Key);
 					}
 					catch (IOException e)
 					{
-						_outputLogger?.WriteLine("[{0}] Unable to remove folder for process {1}: {2}", DateTime.Now.ToString("HH:mm:ss.fff"), g.Key, e.Message);
+						_outputLogger?.WriteLine("[{0}] Unable to remove folder for process {1}: {2}", DateTime.Now.ToString("HH:mm:ss.fff"), completedWorker.Key, e.Message);
 					}
 				}
 

@@ -17,10 +17,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 	public class FileReceiverWorker : LoggingReceiverBase
 	{
 		public bool Completed;
-		/// <summary>
-		/// Used as the sleep in milliseconds between reads, not as a count.
-		/// </summary>
-		private const int IDLE_THRESHOLD = 10;
+		private const int IdleSleepMilliseconds = 10;
 		private const int BlockSize = 32768;
 		private const int DataBlockCount = 2048;
 		/// <summary>
@@ -133,7 +130,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 					}
 				}
 
-				Thread.Sleep(IDLE_THRESHOLD);
+				Thread.Sleep(IdleSleepMilliseconds);
 			}
 
 			// A file still mapped when Stop ends the loop is released here, but not deleted.
@@ -165,7 +162,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 			_currentWorkingMap = null;
 
 			// Give it a moment - if it's the last file then closing it is quite pointless anyway, it will be removed when the profiled process ends
-			Thread.Sleep(IDLE_THRESHOLD);
+			Thread.Sleep(IdleSleepMilliseconds);
 
 			// Try to close the file
 			try
