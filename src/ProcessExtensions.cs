@@ -91,7 +91,7 @@ namespace Mindscape.Elrolix.Agent.Common
 
         if (enumerator.MoveNext())
         {
-          commandLine = ((ManagementObject)enumerator.Current)["CommandLine"] as string;
+          commandLine = enumerator.Current["CommandLine"] as string;
         }
       }
 
@@ -99,7 +99,7 @@ namespace Mindscape.Elrolix.Agent.Common
       if (commandLine == null)
       {
         // Don't `ToString` this to trigger an exception - finding the path of the main module is sufficient.
-        var dummy = process.MainModule;
+        _ = process.MainModule;
       }
 
       return commandLine;

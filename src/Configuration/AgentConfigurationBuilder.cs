@@ -38,10 +38,9 @@ namespace Mindscape.Elrolix.Agent.Common.Configuration
         {
           if (variableMapName.StartsWith(environmentVariablePrefixes[i]))
           {
-            var stringLength = environmentVariablePrefixes[i].Length;
             // The prefix is removed to form the key, so Elrolix_LogLevel becomes LogLevel.
             // StartsWith uses the current culture and is case-sensitive.
-            var mappedName = variableMapName.Substring(stringLength);
+            var mappedName = variableMapName.Substring(environmentVariablePrefixes[i].Length);
             // A variable with a null value is stored as an empty string.
             _configuration[mappedName] = (environmentVariables[variableMapName] ?? "").ToString();
           }

@@ -24,8 +24,7 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
                 {
                     using(var sr = new StreamReader(fs))
                     {
-                        var content = sr.ReadToEnd();
-                        return content;
+                        return sr.ReadToEnd();
                     }
                 }
             }

@@ -39,8 +39,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Commands
       // in all.
       for (var i = 0; i < phrase.Length; i++)
       {
-        var c = phrase[i];
-        RandomSleep(c);
+        RandomSleep(phrase[i]);
       }
 
       _outputLogger.WriteLine("Goodbye Elrolix...");

@@ -116,11 +116,9 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 		private bool AppPoolHasAnyApplications(ServerManager localServer, AppPool applicationPool)
 		{
 			// Check each site in the collection
-			var any = localServer.Sites.Any(site =>
+			return localServer.Sites.Any(site =>
 				// Check to see if there are any applications that are assigned with this node APP pool
 				site.Applications.Any(app => app.ApplicationPoolName == applicationPool.Name));
-
-			return any;
 		}
 
 		/// <summary>

@@ -240,9 +240,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             // Resolves to HKEY_USERS\<SID>\Environment. With a null SID the path becomes just
             // "\Environment".
             var appPoolVariableLocation = appPoolConfig.IdentitySid + @"\Environment";
-            var rootKey = registryHelper.GetRegistryKey(appPoolVariableLocation);
-
-            return rootKey;
+            return registryHelper.GetRegistryKey(appPoolVariableLocation);
         }
 
         protected override bool IsEnabled(IISApplicationConfiguration appPoolConfig)

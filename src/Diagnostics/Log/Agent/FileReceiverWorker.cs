@@ -117,7 +117,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 						{
 							// GetProcessById throws ArgumentException when no process has that ID,
 							// which is treated as the process having exited.
-							var process = Process.GetProcessById(_processId);
+							Process.GetProcessById(_processId);
 							_lastTouch = DateTime.UtcNow;
 						}
 						catch (ArgumentException)
