@@ -39,7 +39,7 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
         {
             var samplingProvider = processConfiguration?.GetSamplingSettingsProvider();
             if (samplingProvider == null)
-                return _allSettingsConstructors[DataSamplingMethod.Thumbprint](null);
+                return _allSettingsConstructors[DefaultSamplingMethod](null);
 
             // Throws KeyNotFoundException if the provider reports a sampling method that is
             // missing from the table.
