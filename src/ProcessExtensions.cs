@@ -119,7 +119,7 @@ namespace Mindscape.Elrolix.Agent.Common
       // Splitting on spaces breaks quoted paths that contain spaces; such a path yields no match
       // from its pieces unless the last piece ends in .dll or .exe.
       string[] splitCommandLine = commandLine.Split(' ');
-      // reverse them so we get the last if we happen to to contain another entry
+      // reverse them so we get the last if we happen to contain another entry
       foreach (string token in splitCommandLine.Reverse()) {
         string testToken = token.Replace("\"", string.Empty);
         if (testToken.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || testToken.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) {

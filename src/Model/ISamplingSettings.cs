@@ -11,7 +11,7 @@ namespace Mindscape.Elrolix.Agent.Common.Model
     DataSamplingMethod SamplingMethod { get; }
 
     /// <summary>
-    /// A user-friendly string describing the settings being apploed
+    /// A user-friendly string describing the settings being applied
     /// </summary>
     string Description { get; }
 

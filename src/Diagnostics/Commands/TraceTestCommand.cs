@@ -35,7 +35,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Commands
     {
       _outputLogger.WriteLine("Hello Elrolix!");
       var phrase = "ELROLIX";
-      // There are six letters, each with a 10 to 99 ms sleep, so the run takes about 60 to 600 ms
+      // There are seven letters, each with a 10 to 99 ms sleep, so the run takes about 70 to 700 ms
       // in all.
       for (var i = 0; i < phrase.Length; i++)
       {

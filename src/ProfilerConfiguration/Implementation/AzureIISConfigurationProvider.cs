@@ -58,8 +58,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             return applicationHostConfigurationPath;
         }
 
-        //  overrides the base to ensure the custum configuration is
-        //  targetted instead of that of the system
+        //  overrides the base to ensure the custom configuration is
+        //  targeted instead of that of the system
         protected override ServerManager GetServerManager()
         {
             // Every caller of GetServerManager in the base class, including Restart and

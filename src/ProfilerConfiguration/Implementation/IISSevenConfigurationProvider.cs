@@ -26,7 +26,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             _agentConfiguration = agentConfiguration;
         }
 
-        // Enables the protiling
+        // Enables the profiling
         public override bool Enable(IProfilerConfiguration configuration)
         {
             // Enabling may start a stopped pool, because its account's registry hive is loaded

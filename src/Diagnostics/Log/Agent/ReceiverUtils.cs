@@ -15,7 +15,7 @@ namespace Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent
 			StringBuilder alphanumericSb = null;
 			var alphanumericContext = false;
 
-			// Go through the payload, collecting any ascii charcters into a bunch, and raw numbers individually
+			// Go through the payload, collecting any ascii characters into a bunch, and raw numbers individually
 			for (var b = 0; b < payload.Length; b++)
 			{
 				// ASCII values that make sense
